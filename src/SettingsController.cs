@@ -97,22 +97,23 @@ namespace RendaNor
                     var json = JsonValue.Parse(new WebClient().DownloadString($"{SYSTEMS.First(z => z.Name == systemName).HttpUrlBase}/v2/chat/joiners?email={Uri.EscapeDataString(emailAddress ?? string.Empty)}")) as JsonObject;
                     // One row per user with isDirectChatUser true. An account with two such users
                     // appears twice under the same name.
-                    var accounts = from a in (JsonArray)json["accounts"]
-                                   from u in (JsonArray)((JsonObject)a)["users"]
-                                   where (bool)((JsonObject)u)["isDirectChatUser"]
-                                   select (accountId: (int)((JsonObject)a)["id"], accountName: (string)((JsonObject)a)["accountName"], userId: (int)((JsonObject)u)["id"], name: (string)((JsonObject)u)["name"]);
-
-                    // Both lists are refilled in step, so dropdown index n is _accounts[n].
-                    _accounts.Clear();
-                    _accountDataSource.Clear();
-                    foreach (var a in accounts)
-                    {
-                        _accountDataSource.Add(a.accountName);
-                        _accounts.Add(a);
-                    }
+                    var accounts = (from a in (JsonArray)json["accounts"]
+                                    from u in (JsonArray)((JsonObject)a)["users"]
+                                    where (bool)((JsonObject)u)["isDirectChatUser"]
+                                    select (accountId: (int)((JsonObject)a)["id"], accountName: (string)((JsonObject)a)["accountName"], userId: (int)((JsonObject)u)["id"], name: (string)((JsonObject)u)["name"])).ToList();
 
                     InvokeOnMainThread(() =>
                     {
+                        // Both lists are refilled in step, on the main thread where the combo box
+                        // reads them, so dropdown index n is _accounts[n].
+                        _accounts.Clear();
+                        _accountDataSource.Clear();
+                        foreach (var a in accounts)
+                        {
+                            _accountDataSource.Add(a.accountName);
+                            _accounts.Add(a);
+                        }
+
                         // No match hides Save. One match shows the account as a label; more show
                         // the dropdown.
                         switch (_accounts.Count)
@@ -173,6 +174,11 @@ namespace RendaNor
 
         partial void Save_Clicked(NSObject sender)
         {
+            // With no account or no system picked there is nothing to save, and the sheet stays
+            // open.
+            if (AccountDropdown.SelectedIndex < 0 || SystemDropdown.SelectedIndex < 0)
+                return;
+
             // EndUpdate sits in finally so it runs even when a read below throws.
             Services.Settings.Instance.StartUpdate();
             try

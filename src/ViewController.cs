@@ -221,40 +221,47 @@ namespace RendaNor
 
         private void _client_ChatCreated(JoinerClient sender, int chatId)
         {
-            // Events from a client that has since been replaced are ignored.
-            if (sender == _client)
+            // Data is changed on the main thread only, where it is also read.
+            InvokeOnMainThread(() =>
             {
-                // A repeated create for a known id adds no second tile or toast.
-                foreach (var d in Datasource.Data)
+                // Events from a client that has since been replaced are ignored.
+                if (sender == _client)
                 {
-                    if (d.Id == chatId)
+                    // A repeated create for a known id adds no second tile or toast.
+                    foreach (var d in Datasource.Data)
                     {
-                        return;
+                        if (d.Id == chatId)
+                        {
+                            return;
+                        }
                     }
+
+                    var chat = new ChatViewModel(Datasource) { Id = chatId };
+                    Datasource.Data.Add(chat);
+
+                    ChatCollection.ReloadData();
+                    chat.SendToast();
                 }
-
-                var chat = new ChatViewModel(Datasource) { Id = chatId };
-                Datasource.Data.Add(chat);
-
-                InvokeOnMainThread(() => ChatCollection.ReloadData());
-                chat.SendToast();
-            }
+            });
         }
 
         private void _client_ChatClosed(JoinerClient sender, int chatId)
         {
-            foreach (var d in Datasource.Data)
+            InvokeOnMainThread(() =>
             {
-                if (d.Id == chatId)
+                foreach (var d in Datasource.Data)
                 {
-                    Datasource.Data.Remove(d);
+                    if (d.Id == chatId)
+                    {
+                        Datasource.Data.Remove(d);
 
-                    InvokeOnMainThread(() => ChatCollection.ReloadData());
-                    d.RemoveToast();
-                    // Leaving the loop right after Remove keeps the enumeration valid.
-                    break;
+                        ChatCollection.ReloadData();
+                        d.RemoveToast();
+                        // Leaving the loop right after Remove keeps the enumeration valid.
+                        break;
+                    }
                 }
-            }
+            });
         }
 
         /// <summary>

@@ -73,9 +73,11 @@ namespace RendaNor.Tests
 					app.Type("type Email jane@example.com");
 					app.Type("click Check");
 					app.Show("Globex Support (bold)");
+					app.Type("click Save");
 					app.Type("pick AccountDropdown 1");
 					app.Type("click Save");
 					app.Expect("window closed: Settings");
+					Assert.DoesNotContain(app.Log, l => l.StartsWith("error:"));
 					service.Expect("joiner 201 of account 20 connected");
 					app.Type("show");
 					Assert.DoesNotContain("(hidden)", app.Expect("WelcomeTextField"));

@@ -89,7 +89,7 @@ namespace RendaNor.Tests
 	public class JoinerClientTests
 	{
 		[Fact]
-		public void EachKnownMessageBecomesItsEventAndAClosedSocketIsOpenedAgain()
+		public void EachKnownMessageBecomesItsEventAndAClosedOrBrokenSocketIsOpenedAgain()
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
@@ -105,6 +105,7 @@ namespace RendaNor.Tests
 				var (request, socket) = Accept(listener);
 				Assert.Equal("GET /v2/chat/accounts/20/joiners/201/ws HTTP/1.1", request);
 				Send(socket, 1, "{\"type\":\"typing\",\"chatId\":1}");
+				Send(socket, 1, "{\"type\":\"created\"}");
 				Send(socket, 1, "{\"type\":\"created\",\"chatId\":1}");
 				Send(socket, 1, "{\"type\":\"leadInfo\",\"chatId\":1,\"info\":{\"name\":\"Pat\",\"email\":\"pat@example.com\",\"phone\":\"555\",\"department\":\"Sales\",\"notes\":\"VIP\"}}");
 				Send(socket, 1, "{\"type\":\"textMessage\",\"chatId\":1,\"messageId\":7,\"timestamp\":86400000,\"senderType\":0,\"text\":\"" + new string('x', 5000) + "\"}");
@@ -115,6 +116,7 @@ namespace RendaNor.Tests
 					Assert.True(events.TryTake(out var actual, 20000));
 					Assert.Equal(expected, actual);
 				}
+				Accept(listener).Socket.Dispose();
 				Assert.StartsWith("GET ", Accept(listener).Request);
 				cancel.Cancel();
 			}

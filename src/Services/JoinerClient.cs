@@ -38,52 +38,67 @@ namespace RendaNor.Services
 
 		public void Connect(CancellationToken cancelToken)
 		{
-			// Runs in the background without being awaited, so any exception from connecting or
-			// parsing stays inside the task and never reaches the caller.
+			// Runs in the background without being awaited. A failed connection or message does not
+			// end it: see ConnectImpl.
 			Task.Run(async () => await ConnectImpl(cancelToken), cancelToken);
 		}
 
 		private async Task ConnectImpl(CancellationToken cancelToken)
 		{
-			// Each pass opens one connection. When the server closes it, the loop reconnects with
-			// a new socket, because a ClientWebSocket cannot be reused after closing.
+			// Each pass opens one connection. When the server closes it, or it fails, the loop
+			// reconnects with a new socket, because a ClientWebSocket cannot be reused after closing.
 			while (true)
 			{
 				cancelToken.ThrowIfCancellationRequested();
 
-				await _client.ConnectAsync(new Uri($@"{_baseUrl}/accounts/{_accountId}/joiners/{_joinerId}/ws"), cancelToken);
-
-				while (_client.State == WebSocketState.Open)
+				try
 				{
-					using (var ms = new System.IO.MemoryStream())
+					await _client.ConnectAsync(new Uri($@"{_baseUrl}/accounts/{_accountId}/joiners/{_joinerId}/ws"), cancelToken);
+
+					while (_client.State == WebSocketState.Open)
 					{
-						WebSocketReceiveResult res;
-						do
+						using (var ms = new System.IO.MemoryStream())
 						{
-							res = await _client.ReceiveAsync(_rxBuffer, cancelToken);
-							cancelToken.ThrowIfCancellationRequested();
-							// Only res.Count bytes of the shared buffer belong to this piece. The
-							// rest may still hold data from earlier messages.
-							ms.Write(_rxBuffer.Array, _rxBuffer.Offset, res.Count);
-						} while (!res.EndOfMessage);
+							WebSocketReceiveResult res;
+							do
+							{
+								res = await _client.ReceiveAsync(_rxBuffer, cancelToken);
+								cancelToken.ThrowIfCancellationRequested();
+								// Only res.Count bytes of the shared buffer belong to this piece. The
+								// rest may still hold data from earlier messages.
+								ms.Write(_rxBuffer.Array, _rxBuffer.Offset, res.Count);
+							} while (!res.EndOfMessage);
 
-						// A close frame carries no JSON, so the read loop stops here and control
-						// falls through to the reconnect decision.
-						if (res.MessageType == WebSocketMessageType.Close)
-							break;
+							// A close frame carries no JSON, so the read loop stops here and control
+							// falls through to the reconnect decision.
+							if (res.MessageType == WebSocketMessageType.Close)
+								break;
 
-						string result = Encoding.UTF8.GetString(ms.ToArray());
-						var thing = Json.JsonValue.Parse(result);
-						// The cast throws if the top-level JSON is not an object, and the
-						// exception ends the receive task.
-						HandleEvent((Json.JsonObject) thing);
+							string result = Encoding.UTF8.GetString(ms.ToArray());
+							try
+							{
+								var thing = Json.JsonValue.Parse(result);
+								// The cast throws if the top-level JSON is not an object. A message
+								// that cannot be read or handled is dropped, and receiving goes on.
+								HandleEvent((Json.JsonObject) thing);
+							}
+							catch (Exception)
+							{
+							}
+						}
 					}
 				}
+				catch (WebSocketException)
+				{
+					// A failed connect or a broken connection ends the pass like a close; the
+					// pause keeps a service that is down from being asked without rest.
+					await Task.Delay(TimeSpan.FromSeconds(5), cancelToken);
+				}
 
+				_client.Dispose();
 				if (!AutoReconnect)
 					break;
 
-				_client.Dispose();
 				_client = new ClientWebSocket();
 			}
 		}

@@ -72,7 +72,7 @@ namespace RendaNor.ViewModels
 		public string StartTimeFormatted => StartTime.ToShortTimeString();
 
 		/// <summary>
-		/// Invoked on joiner WS thread
+		/// Invoked on the main thread
 		/// </summary>
 		public void SendToast()
 		{
@@ -104,7 +104,7 @@ namespace RendaNor.ViewModels
 			}
 			_notification.HasActionButton = true;
 			_notification.SoundName = NSUserNotification.NSUserNotificationDefaultSoundName;
-			// Delivery happens on the main thread, because the caller runs on the socket thread.
+			// Delivery happens on the main thread.
 			_notification.InvokeOnMainThread(() => NSUserNotificationCenter.DefaultUserNotificationCenter.DeliverNotification(_notification));
 		}
 
@@ -149,7 +149,7 @@ namespace RendaNor.ViewModels
 		}
 
 		/// <summary>
-		/// Invoked on joiner WS thread
+		/// Invoked on the main thread
 		/// </summary>
 		public void RemoveToast()
 		{
