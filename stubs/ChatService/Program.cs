@@ -73,7 +73,7 @@ void Send(int chatId, object message)
 	var accountId = chats[chatId];
 	var text = JsonSerializer.Serialize(message, json);
 	Console.WriteLine($"to account {accountId}: {text}");
-	foreach (var socket in joiners.Where(j => j.Value == accountId).Select(j => j.Key))
+	foreach (var socket in joiners.Where(j => j.Value == accountId && j.Key.State == WebSocketState.Open).Select(j => j.Key))
 		socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default).Wait();
 }
 
