@@ -25,7 +25,7 @@ namespace RendaNor
 
             center.DidActivateNotification += (s, e) =>
             {
-                var result = NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString($"{Services.Settings.Instance.SystemHttpUrlBase}/v2/chat?joinerId={Services.Settings.Instance.UserId}&accountId={Services.Settings.Instance.AccountId}") }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
+                NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString($"{Services.Settings.Instance.SystemHttpUrlBase}/v2/chat?joinerId={Services.Settings.Instance.UserId}&accountId={Services.Settings.Instance.AccountId}") }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
             };
 
             // Returning true shows alerts even while the app is frontmost, where macOS would

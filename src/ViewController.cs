@@ -69,9 +69,9 @@ namespace RendaNor
                 using (var client = new WebClient())
                     json = client.DownloadString($"{Services.Settings.Instance.SystemHttpUrlBase}/v2/thickClient/mac.json");
 
-                var z = JsonValue.Parse(json) as JsonObject;
+                var versionInfo = JsonValue.Parse(json) as JsonObject;
 
-                var versions = (string)z["minSupportedVersion"];
+                var minSupportedVersion = (string)versionInfo["minSupportedVersion"];
                 var shortVersion = (string)NSBundle.MainBundle.ObjectForInfoDictionary("CFBundleShortVersionString");
                 var bundleVersion = (string)NSBundle.MainBundle.ObjectForInfoDictionary("CFBundleVersion");
                 // For example, short "1.2" and build "5" give 1.2.5.0. The short version must have
@@ -80,7 +80,7 @@ namespace RendaNor
 
                 // Below the minimum, no connection is made. Download quits the app, and Settings
                 // opens the settings sheet.
-                if (Version.Parse(versions) > version)
+                if (Version.Parse(minSupportedVersion) > version)
                 {
                     var alert = new NSAlert()
                     {
@@ -95,7 +95,7 @@ namespace RendaNor
                     switch ((int)alert.RunModal())
                     {
                         case 1000:
-                            var result = NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString((string)z["suggestedVersionUrl"]) }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
+                            NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString((string)versionInfo["suggestedVersionUrl"]) }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
                             NSApplication.SharedApplication.Terminate(NSWorkspace.SharedWorkspace);
                             break;
 
@@ -106,7 +106,7 @@ namespace RendaNor
                     return;
                 }
 
-                if (Version.Parse((string)z["suggestedVersion"]) > version)
+                if (Version.Parse((string)versionInfo["suggestedVersion"]) > version)
                 {
                     var alert = new NSAlert()
                     {
@@ -122,7 +122,7 @@ namespace RendaNor
                     switch ((int)alert.RunModal())
                     {
                         case 1001:
-                            var result = NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString((string)z["suggestedVersionUrl"]) }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
+                            NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString((string)versionInfo["suggestedVersionUrl"]) }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
                             NSApplication.SharedApplication.Terminate(NSWorkspace.SharedWorkspace);
                             return;
                     }
@@ -278,7 +278,7 @@ namespace RendaNor
             cellLayout.MinimumInteritemSpacing = 10;
             cellLayout.MinimumLineSpacing = 10;
 
-            ((NSView)ChatCollection).WantsLayer = true;
+            ChatCollection.WantsLayer = true;
 
             ChatCollection.CollectionViewLayout = cellLayout;
             ChatCollection.Delegate = new CollectionViewDelegate();
@@ -291,7 +291,7 @@ namespace RendaNor
             /// </summary>
             public override void ItemsSelected(NSCollectionView collectionView, NSSet indexPaths)
             {
-                var result = NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString($"{Services.Settings.Instance.SystemHttpUrlBase}/v2/chat?joinerId={Services.Settings.Instance.UserId}&accountId={Services.Settings.Instance.AccountId}") }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
+                NSWorkspace.SharedWorkspace.OpenUrls(new[] { NSUrl.FromString($"{Services.Settings.Instance.SystemHttpUrlBase}/v2/chat?joinerId={Services.Settings.Instance.UserId}&accountId={Services.Settings.Instance.AccountId}") }, string.Empty, NSWorkspaceLaunchOptions.Default, NSAppleEventDescriptor.NullDescriptor);
             }
 
             public override void ItemsDeselected(NSCollectionView collectionView, NSSet indexPaths)
