@@ -74,13 +74,13 @@ namespace RendaNor.Services
 							if (res.MessageType == WebSocketMessageType.Close)
 								break;
 
-							string result = Encoding.UTF8.GetString(ms.ToArray());
+							string text = Encoding.UTF8.GetString(ms.ToArray());
 							try
 							{
-								var thing = Json.JsonValue.Parse(result);
+								var message = Json.JsonValue.Parse(text);
 								// The cast throws if the top-level JSON is not an object. A message
 								// that cannot be read or handled is dropped, and receiving goes on.
-								HandleEvent((Json.JsonObject) thing);
+								HandleEvent((Json.JsonObject) message);
 							}
 							catch (Exception)
 							{
@@ -161,13 +161,13 @@ namespace RendaNor.Services
 				switch (kvp.Key)
 				{
 					case "phone":
-						name = kvp.Value;
+						phone = kvp.Value;
 						break;
 					case "email":
 						email = kvp.Value;
 						break;
 					case "name":
-						phone = kvp.Value;
+						name = kvp.Value;
 						break;
 					case "department":
 						department = kvp.Value;
@@ -177,7 +177,7 @@ namespace RendaNor.Services
 						break;
 				}
 			}
-			ChatUpdated?.Invoke(this, chatId, phone, email, name, department, notes);
+			ChatUpdated?.Invoke(this, chatId, name, email, phone, department, notes);
 		}
 
 		public delegate void ChatUpdatedEventHandler(JoinerClient sender, int chatId, string name, string email, string phone, string department, string notes);
