@@ -288,10 +288,10 @@ namespace RendaNor
         {
             // Every item is displayed in bold.
             var item = _listItems[(int)index];
-            var oRet = new NSMutableAttributedString(item);
-            oRet.BeginEditing();
-            oRet.ApplyFontTraits(NSFontTraitMask.Bold, new NSRange(0, item.Length));
-            return NSObject.FromObject(oRet);
+            var attributedItem = new NSMutableAttributedString(item);
+            attributedItem.BeginEditing();
+            attributedItem.ApplyFontTraits(NSFontTraitMask.Bold, new NSRange(0, item.Length));
+            return attributedItem;
         }
 
         public bool Remove(string item)

@@ -137,11 +137,11 @@ namespace RendaNor.ViewModels
 					else
 					{
 						// For example, "Ann Marie Lee" becomes "Owner: Ann L."
-						var n = _joinersWithMessages[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
-						if (n.Length == 1)
-							Status = $"Owner: {n[0]}";
+						var nameParts = _joinersWithMessages[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+						if (nameParts.Length == 1)
+							Status = $"Owner: {nameParts[0]}";
 						else
-							Status = $"Owner: {n.First()} {n.Last()[0]}.";
+							Status = $"Owner: {nameParts.First()} {nameParts.Last()[0]}.";
 						RemoveToast();
 					}
 					break;

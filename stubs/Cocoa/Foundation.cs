@@ -34,7 +34,6 @@ namespace Foundation
 		public void WillChangeValue(string key) { }
 		public void DidChangeValue(string key) { }
 		public void InvokeOnMainThread(Action action) => AppKit.NSApplication.Invoke(action);
-		public static NSObject FromObject(object obj) => (NSObject)obj;
 		public void Dispose() { }
 	}
 
