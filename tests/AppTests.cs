@@ -11,7 +11,7 @@ namespace RendaNor.Tests
 	public class Port5001 { }
 
 	[Collection("port 5001")]
-	public class JobTests
+	public class AppTests
 	{
 		const string Console = "open http://localhost:5001/v2/chat?joinerId=201&accountId=20";
 
